@@ -1,0 +1,10 @@
+namespace Microsoft.AspNetCore.Http
+{
+    internal static class HttpResponseExtensions
+    {
+        public static bool IsSuccess(this HttpResponse response)
+        {
+            return response.StatusCode < 400;
+        }
+    }
+}
