@@ -15,7 +15,8 @@ namespace AuthenticationProxy.Proxy
 
         public static void Initialize()
         {
-            AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
+            if (OperatingSystem.IsWindows())
+                AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
         }
     }
 }

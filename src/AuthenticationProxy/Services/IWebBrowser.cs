@@ -1,0 +1,7 @@
+namespace AuthenticationProxy.Services
+{
+    internal interface IWebBrowser
+    {
+        void Open(string url);
+    }
+}
