@@ -40,17 +40,17 @@ namespace AuthenticationProxy.Proxy
 
             try
             {
-                var proxyClient = context.Request.GetProxyClientOrThrow(_proxyClientManager);
-                var clientId = proxyClient.ClientId;
-                var remoteServiceBaseAddress = proxyClient.RemoteServiceBaseAddress.EnsureEndsWith("/");
-                var baseUri = new Uri(remoteServiceBaseAddress, UriKind.Absolute);
-                var path = context.Request.Path.Value.TrimStart('/');
-                var requestPath = new Uri(baseUri, path).AbsoluteUri;
-
-                _log.LogInformation("{clientId}->{requestPath}", clientId, requestPath);
-
                 try
                 {
+                    var proxyClient = context.Request.GetProxyClientOrThrow(_proxyClientManager);
+                    var clientId = proxyClient.ClientId;
+                    var remoteServiceBaseAddress = proxyClient.RemoteServiceBaseAddress.EnsureEndsWith("/");
+                    var baseUri = new Uri(remoteServiceBaseAddress, UriKind.Absolute);
+                    var path = context.Request.Path.Value.TrimStart('/');
+                    var requestPath = new Uri(baseUri, path).AbsoluteUri;
+
+                    _log.LogInformation("{clientId}->{requestPath}", clientId, requestPath);
+
                     var authenticated = await _authenticator.AuthenticateAsync(
                         context,
                         remoteServiceBaseAddress,
