@@ -6,9 +6,9 @@ namespace AuthenticationProxy.Services
     {
         public string ClientId { get; set; } = null!;
 
-        public string RemoteServiceBaseAddress { get; set; } = null!;
+        public string RemoteServiceBaseAddress => ProxyOptions.RemoteServiceBaseAddress;
 
-        public bool UseWindowsAuthentication { get; set; }
+        public bool UseWindowsAuthentication => ProxyOptions.UseWindowsAuthentication;
 
         public ProxyOptions ProxyOptions { get; set; } = null!;
     }

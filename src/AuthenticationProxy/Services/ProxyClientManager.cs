@@ -36,13 +36,7 @@ namespace AuthenticationProxy.Services
                 UseWindowsAuthentication = useWindowsAuthentication,
             };
 
-            return new ProxyClient
-            {
-                ClientId = clientId,
-                RemoteServiceBaseAddress = remoteServiceBaseAddress,
-                UseWindowsAuthentication = useWindowsAuthentication,
-                ProxyOptions = proxyOptions,
-            };
+            return new ProxyClient { ClientId = clientId, ProxyOptions = proxyOptions };
         }
     }
 }
