@@ -75,7 +75,7 @@ namespace AuthenticationProxy.Proxy
                 {
                     _log.LogError(exception.Message);
 
-                    context.Response.StatusCode = 400;
+                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
 
                     await context.Response.WriteAsync(exception.Message);
 
@@ -85,7 +85,7 @@ namespace AuthenticationProxy.Proxy
                 {
                     _log.LogError(exception.Message);
 
-                    context.Response.StatusCode = 500;
+                    context.Response.StatusCode = StatusCodes.Status500InternalServerError;
 
                     await context.Response.WriteAsync(exception.Message);
 

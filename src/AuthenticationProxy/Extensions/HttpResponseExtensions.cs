@@ -4,7 +4,7 @@ namespace Microsoft.AspNetCore.Http
     {
         public static bool IsSuccess(this HttpResponse response)
         {
-            return response.StatusCode < 400;
+            return response.StatusCode < StatusCodes.Status400BadRequest;
         }
     }
 }
