@@ -31,8 +31,7 @@ namespace AuthenticationProxy.Proxy
             if (HasContent(context))
             {
                 _log.LogInformation("Kopieren Content...");
-                var streamContent = new StreamContent(context.Request.Body);
-                requestMessage.Content = streamContent;
+                requestMessage.Content = new StreamContent(context.Request.Body);
             }
 
             _log.LogInformation("Kopieren Headers...");

@@ -61,9 +61,8 @@ namespace AuthenticationProxy.Security
         {
             var oidcClient = CreateOidcClient(remoteServiceBaseAddress);
             var state = await oidcClient.PrepareLoginAsync();
-            var context = new AuthenticationContext { AuthorizeState = state, OidcClient = oidcClient };
 
-            return context;
+            return new AuthenticationContext { AuthorizeState = state, OidcClient = oidcClient };
         }
 
         private Task LoginAsync(AuthenticationContext authenticationContext)

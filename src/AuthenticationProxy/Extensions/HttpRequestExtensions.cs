@@ -28,27 +28,21 @@ namespace Microsoft.AspNetCore.Http
         {
             ValidateRequest(httpRequest);
 
-            var proxyUrl = $"{httpRequest.Scheme}://{httpRequest.Host}";
-
-            return proxyUrl;
+            return $"{httpRequest.Scheme}://{httpRequest.Host}";
         }
 
         public static string GetPathUrl(this HttpRequest httpRequest, string relativePath = "")
         {
             ValidateRequest(httpRequest);
 
-            var fullUrl = $"{httpRequest.Scheme}://{httpRequest.Host}{relativePath}";
-
-            return fullUrl;
+            return $"{httpRequest.Scheme}://{httpRequest.Host}{relativePath}";
         }
 
         public static string GetFullUrl(this HttpRequest httpRequest)
         {
             ValidateRequest(httpRequest);
 
-            var fullUrl = $"{httpRequest.Scheme}://{httpRequest.Host}{httpRequest.Path}{httpRequest.QueryString}";
-
-            return fullUrl;
+            return $"{httpRequest.Scheme}://{httpRequest.Host}{httpRequest.Path}{httpRequest.QueryString}";
         }
 
         public static ProxyClient GetProxyClientOrThrow(this HttpRequest httpRequest, IProxyClientManager proxyClientManager)
@@ -57,9 +51,7 @@ namespace Microsoft.AspNetCore.Http
             var remoteServiceBaseAddress = httpRequest.ParseRemoteServiceBaseAddress();
             var useWindowsAuthentication = httpRequest.ParseWindowsAuthentication();
 
-            var exists = remoteServiceBaseAddress != null;
-
-            var proxyClient = exists
+            var proxyClient = remoteServiceBaseAddress != null
                 ? proxyClientManager.GetOrAdd(clientId, remoteServiceBaseAddress, useWindowsAuthentication)
                 : proxyClientManager.GetOrDefault(clientId);
 
@@ -75,7 +67,7 @@ namespace Microsoft.AspNetCore.Http
         {
             ValidateRequest(httpRequest);
 
-            if (httpRequest.Query.TryGetValue(HttpRequestExtensions.QueryKeys.IzServer, out var result))
+            if (httpRequest.Query.TryGetValue(QueryKeys.IzServer, out var result))
             {
                 return result.First();
             }
@@ -89,7 +81,7 @@ namespace Microsoft.AspNetCore.Http
         {
             ValidateRequest(httpRequest);
 
-            if (!httpRequest.Query.TryGetValue(HttpRequestExtensions.QueryKeys.IzAuth, out var result))
+            if (!httpRequest.Query.TryGetValue(QueryKeys.IzAuth, out var result))
             {
                 return null;
             }
@@ -100,14 +92,14 @@ namespace Microsoft.AspNetCore.Http
                 ? true
                 : StringComparer.OrdinalIgnoreCase.Equals(AuthenticationValues.OAuth, value)
                 ? false
-                : (bool?)null;
+                : null;
         }
 
         public static string ParseClientId(this HttpRequest httpRequest)
         {
             ValidateRequest(httpRequest);
 
-            if (httpRequest.Query.TryGetValue(HttpRequestExtensions.QueryKeys.IzClient, out var result))
+            if (httpRequest.Query.TryGetValue(QueryKeys.IzClient, out var result))
             {
                 return result.First();
             }
@@ -124,13 +116,13 @@ namespace Microsoft.AspNetCore.Http
             if (result != null)
                 return result;
 
-            throw new KeyNotFoundException($"Client ID wurde nicht definiert. Bitte den Query-Parameter '{HttpRequestExtensions.QueryKeys.IzClient}' eingeben.");
+            throw new KeyNotFoundException($"Client ID wurde nicht definiert. Bitte den Query-Parameter '{QueryKeys.IzClient}' eingeben.");
         }
 
         private static void ValidateRequest(HttpRequest httpRequest)
         {
             if (httpRequest == null)
-                throw new System.ArgumentNullException(nameof(httpRequest));
+                throw new ArgumentNullException(nameof(httpRequest));
         }
     }
 }
