@@ -143,11 +143,11 @@ namespace AuthenticationProxy.Security
                 IdTokenHint = context.LoginResult!.IdentityToken,
             };
 
-            var state = await context.OidcClient.PrepareLogoutAsync(request);
+            var logoutUrl = await context.OidcClient.PrepareLogoutAsync(request);
 
-            _log.LogDebug("Öffnen Web-Browser auf '{url}'.", state);
+            _log.LogDebug("Öffnen Web-Browser auf '{url}'.", logoutUrl);
 
-            _webBrowser.Open(state);
+            _webBrowser.Open(logoutUrl);
         }
 
         public async Task<bool> AuthenticateAsync(HttpContext httpContext, string hostUrl, bool useWindowsAuthentication)

@@ -18,15 +18,15 @@ namespace Serilog
                 .GetSection("Logging")
                 .Get<LoggingOptions>();
 
-            var levels = loggingOptions.LogLevel.Where(item => item.Key == "Default").ToList();
-            var consoleLogLevels = loggingOptions.LogLevel.Except(levels).ToList();
+            var defaultLevels = loggingOptions.LogLevel.Where(item => item.Key == "Default").ToList();
+            var overrideLevels = loggingOptions.LogLevel.Except(defaultLevels).ToList();
 
             logBuilder
-                .MinimumLevel.Is(levels.FirstOrDefault().Value);
+                .MinimumLevel.Is(defaultLevels.FirstOrDefault().Value);
 
-            consoleLogLevels
-                .ForEach(lev => logBuilder
-                .MinimumLevel.Override(lev.Key, lev.Value));
+            overrideLevels
+                .ForEach(level => logBuilder
+                .MinimumLevel.Override(level.Key, level.Value));
 
             logBuilder
                 .WriteTo
