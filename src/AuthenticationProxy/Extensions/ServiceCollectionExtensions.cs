@@ -9,6 +9,7 @@ using AuthenticationProxy.Services;
 
 namespace Microsoft.Extensions.DependencyInjection
 {
+    using Microsoft.AspNetCore.Http;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Options;
 
@@ -33,7 +34,7 @@ namespace Microsoft.Extensions.DependencyInjection
             services.TryAddTransient<IWebBrowser, DefaultWebBrowser>();
 
             services.AddMemoryCache();
-            services.TryAddSingleton<Microsoft.AspNetCore.Http.IHttpContextAccessor, Microsoft.AspNetCore.Http.HttpContextAccessor>();
+            services.TryAddSingleton<IHttpContextAccessor, HttpContextAccessor>();
 
             services.AddSingleton<IProxyClientManager, ProxyClientManager>();
 

@@ -29,7 +29,7 @@ namespace AuthenticationProxy.Security
 
         internal void SetLoginResult(LoginResult loginResult)
         {
-            this.LoginResult = loginResult;
+            LoginResult = loginResult;
             _taskCompletionSource.SetResult(true);
         }
     }
